@@ -1,4 +1,4 @@
-// The host's part, as BepInEx and the game do it: the Chainloader starts the plugin, the menu comes
+// The host's part, as BepInEx and the game do it: the Chainloader starts three other mods and the plugin, the menu comes
 // up, the round starts and one level is loaded, with frames run in between. The tests join the plugin
 // through the same steps.
 using BepInEx.Bootstrap;
@@ -15,7 +15,9 @@ public static class Host
         LoadLevel();
     }
 
-    public static void StartPlugins() => Chainloader.Start(typeof(LazyLanding));
+    // The other mods come first, as BepInEx would start them.
+    public static void StartPlugins() =>
+        Chainloader.Start(typeof(Chameleon.Plugin), typeof(DiversityRemastered.Plugin), typeof(CullFactory.Plugin), typeof(LazyLanding));
 
     public static void ShowMenu()
     {

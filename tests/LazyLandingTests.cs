@@ -5,6 +5,8 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using HarmonyLib;
+using Chameleon.Overrides;
+using DiversityRemastered;
 using Unity.AI.Navigation;
 using UnityEngine;
 using Xunit;
@@ -89,6 +91,7 @@ public class LazyLandingTests
         Assert.StartsWith("RoundManager.FinishedGeneratingLevelServerRpc", lines[released + 1]);
         Assert.True(Job(log, "RoundManager.SpawnOutsideHazards") < Job(log, "TestMod.Postfix"));
         Assert.True(Job(log, "TestMod.Postfix") < log.IndexOf("Level finished loading"));
+        Assert.InRange(log.LastIndexOf("navmesh rebuild done"), 0, log.IndexOf("Level finished loading"));
     }
 
     [Fact]
@@ -106,6 +109,7 @@ public class LazyLandingTests
         var log = Load(floorPostProcessing);
         var scrap = Job(log, "RoundManager.SpawnScrapInLevel");
         Assert.True(Job(log, "TestMod.Postfix") < scrap && scrap < Job(log, "RoundManager.SpawnMapObjects"));
+        Assert.True(Job(log, "RoundManager.SpawnMapObjects") < Job(log, "DiversityRemastered.Plugin.GenerateMazeAfterLevel"));
         var inPlace = Capture(() => floorPostProcessing(new GameObject("Floor").AddComponent<RoundManager>()));
         Assert.Contains("RoundManager.SpawnMapObjects", inPlace);
         Assert.DoesNotContain("[Debug", inPlace);
@@ -145,5 +149,51 @@ public class LazyLandingTests
         Assert.True(log.LastIndexOf("navmesh rebuild done") < log.IndexOf("Level finished loading"));
         Assert.Contains("NavMeshSurface.BuildNavMesh: Bare baked in place", log);
         Assert.Contains("NavMeshSurface.BuildNavMesh: Level baked in place", Capture(surface.BuildNavMesh));
+    }
+
+    [Fact]
+    public void OtherModsPatchesAreDeferredOnceAndRunAsJobsUnlessTheyHaveToRunInPlace()
+    {
+        var deferred = new[] { "DiversityRemastered.Plugin.GenerateMazeAfterLevel", "DiversityRemastered.Plugin.AfterLevelFinished",
+            "Chameleon.Plugin.OverrideSceneAfterLevel", "CullFactory.Plugin.CullAfterLevelObjects" };
+        var lines = (menu + round).Split('\n').Select(l => l.TrimEnd()).ToList();
+        foreach (var method in deferred.Concat(new[] { "GenerateMaze", "GenerateRoom", "CreateStairs" }.Select(m => "DiversityRemastered.DiversityManager." + m)))
+            Assert.Single(lines, "[Info:LazyLanding] Deferring " + method);
+        var log = Load();
+        var generated = Frames(log, "RoundManager.FinishGeneratingLevel")[0];
+        Assert.True(Frames(log, "DiversityRemastered.Plugin.GenerateMazeAfterLevel: Level")[0] > generated);
+        var finished = Frames(log, "RoundManager.SetLevelObjectVariables")[0];
+        foreach (var patch in deferred.Skip(1))
+            Assert.True(Job(log, patch) >= 0 && Frames(log, patch)[0] > finished);
+        Assert.Contains("Not deferring TestMod.KeepState: it has to run in place", round);
+        Assert.Equal(generated, Frames(log, "TestMod.KeepState")[0]);
+    }
+
+    [Fact]
+    public void DiversitysStepsBecomeJobsInCallOrderOnlyInsideAJob()
+    {
+        var log = Load();
+        var jobs = new[] { "Plugin.GenerateMazeAfterLevel", "DiversityManager.GenerateMaze", "DiversityManager.GenerateRoom", "DiversityManager.CreateStairs" }
+            .Select(j => Job(log, "DiversityRemastered." + j)).ToArray();
+        Assert.True(jobs[0] >= 0 && jobs[0] < jobs[1] && jobs[1] < jobs[2] && jobs[2] < jobs[3]);
+        Assert.Contains("Level: navmesh rebuild started in the background", log);
+        var inPlace = Capture(DiversityManager.GenerateMaze);
+        Assert.Contains("DiversityManager.CreateStairs", inPlace);
+        Assert.DoesNotContain("[Debug", inPlace);
+    }
+
+    [Fact]
+    public void ChameleonsSceneOverridesRunOnceWithEachPartAJob()
+    {
+        Assert.Contains("Splitting Chameleon.Overrides.SceneOverrides.OverrideScene", menu);
+        SceneOverrides.done = false;
+        var log = Load();
+        Assert.Single(Frames(log, "Chameleon.Common.GetReferences"));
+        Assert.Single(Frames(log, "Chameleon.Common.GetSharedAssets"));
+        var jobs = new[] { "Chameleon.Plugin.OverrideSceneAfterLevel", "Chameleon SceneOverrides.RetextureInterior", "Chameleon SceneOverrides.OverrideFog" }
+            .Select(j => Job(log, j)).ToArray();
+        Assert.True(jobs[0] >= 0 && jobs[0] < jobs[1] && jobs[1] < jobs[2]);
+        Assert.DoesNotContain("SceneOverrides.OverrideScene (frame", log);
+        Assert.Equal("", Capture(SceneOverrides.OverrideScene));
     }
 }
