@@ -1,6 +1,6 @@
-// The host's part, as BepInEx and the game do it: the Chainloader starts three other mods and the plugin, the menu comes
-// up, the round starts and one level is loaded, with frames run in between. The tests join the plugin
-// through the same steps.
+// The host's part, as BepInEx and the game do it: the Chainloader starts three other mods and the
+// plugin, the menu comes up, the round starts and one level is loaded, with frames run in between.
+// The tests join the plugin through the same steps.
 using BepInEx.Bootstrap;
 using Unity.AI.Navigation;
 using UnityEngine;
