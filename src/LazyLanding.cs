@@ -17,7 +17,7 @@ public partial class LazyLanding : BaseUnityPlugin
 {
     // Patches on these RoundManager methods, by the Harmony ID of the mod that owns them,
     // which are always run as jobs of their own.
-    private static readonly (string, string)[] DeferPatches = {
+    private static readonly (string method, string owner)[] DeferPatches = {
         ("FinishGeneratingNewLevelClientRpc", "butterystancakes.lethalcompany.chameleon"),
         ("FinishGeneratingNewLevelClientRpc", "Chaos.Diversity"),
         ("SetLevelObjectVariables",           "com.fumiko.CullFactory"),
@@ -114,10 +114,10 @@ public partial class LazyLanding : BaseUnityPlugin
         spawnSyncedProps              = AccessTools.MethodDelegate<Action<RoundManager>>(AccessTools.Method(typeof(RoundManager), "SpawnSyncedProps"));
         generatedFloorPostProcessing  = AccessTools.MethodDelegate<Action<RoundManager>>(AccessTools.Method(typeof(RoundManager), "GeneratedFloorPostProcessing"));
         // LoadNewLevelWait is a coroutine, so its MoveNext is what is patched.
-        var mover = AccessTools.EnumeratorMoveNext(AccessTools.Method(typeof(RoundManager), "LoadNewLevelWait"));
+        var moveNext = AccessTools.EnumeratorMoveNext(AccessTools.Method(typeof(RoundManager), "LoadNewLevelWait"));
         // WaitForHostJobs compares this field against hostWaitState on every MoveNext.
-        hostState = AccessTools.Field(mover.DeclaringType, "<>1__state");
-        harmony.Patch(mover,
+        hostState = AccessTools.Field(moveNext.DeclaringType, "<>1__state");
+        harmony.Patch(moveNext,
             prefix: new HarmonyMethod(typeof(LazyLanding), nameof(WaitForHostJobs)),
             transpiler: new HarmonyMethod(typeof(LazyLanding), nameof(QueueHostSpawns)));
         // GeneratedFloorPostProcessing's scrap and map objects are spawned one job each.
@@ -211,11 +211,11 @@ public partial class LazyLanding : BaseUnityPlugin
         // and a later call cannot give that answer.
         Patch(DeferPatches.SelectMany(d =>
         {
-            var info = Harmony.GetPatchInfo(AccessTools.Method(typeof(RoundManager), d.Item1));
+            var info = Harmony.GetPatchInfo(AccessTools.Method(typeof(RoundManager), d.method));
             // Null when no mod has patched the method.
             if (info == null) return Enumerable.Empty<MethodInfo>();
             return info.Prefixes.Concat(info.Postfixes)
-                .Where(p => p.owner == d.Item2 && p.PatchMethod.ReturnType == typeof(void))
+                .Where(p => p.owner == d.owner && p.PatchMethod.ReturnType == typeof(void))
                 .Select(p => p.PatchMethod);
         }), "DeferAlways");
         // Resolved once and reused by the second call. Only static void methods are kept, as Defer
@@ -228,26 +228,25 @@ public partial class LazyLanding : BaseUnityPlugin
             chameleonScene  = AccessTools.TypeByName("Chameleon.Overrides.SceneOverrides");
             chameleonCommon = AccessTools.TypeByName("Chameleon.Common");
         }
-        var scene = chameleonScene; var common = chameleonCommon;
         // Chameleon is not loaded.
-        if (scene == null || common == null) return;
-        chameleonDone     = AccessTools.Field(scene, "done");
-        chameleonApply    = AccessTools.Field(scene, "applyOverrides");
-        var references  = AccessTools.Method(common, "GetReferences");
-        var sharedAssets = AccessTools.Method(common, "GetSharedAssets");
-        var chameleon   = AccessTools.Method(scene, "OverrideScene");
+        if (chameleonScene == null || chameleonCommon == null) return;
+        chameleonDone     = AccessTools.Field(chameleonScene, "done");
+        chameleonApply    = AccessTools.Field(chameleonScene, "applyOverrides");
+        var references  = AccessTools.Method(chameleonCommon, "GetReferences");
+        var sharedAssets = AccessTools.Method(chameleonCommon, "GetSharedAssets");
+        var overrideScene = AccessTools.Method(chameleonScene, "OverrideScene");
         // Already split by an earlier call.
-        if (chameleon != null && patched.Contains(chameleon)) return;
+        if (overrideScene != null && patched.Contains(overrideScene)) return;
         // If any member is missing, OverrideScene stays unpatched, so it runs whole.
-        if (chameleonDone == null || chameleonApply == null || references == null || sharedAssets == null || chameleon == null)
+        if (chameleonDone == null || chameleonApply == null || references == null || sharedAssets == null || overrideScene == null)
         {
             log.LogWarning("Chameleon has changed, leaving its retexture in one piece");
             return;
         }
         chameleonGetReferences   = AccessTools.MethodDelegate<Action>(references);
         chameleonGetSharedAssets = AccessTools.MethodDelegate<Action>(sharedAssets);
-        harmony.Patch(chameleon, prefix: new HarmonyMethod(typeof(LazyLanding), nameof(OverrideSceneInSteps)));
-        patched.Add(chameleon);
+        harmony.Patch(overrideScene, prefix: new HarmonyMethod(typeof(LazyLanding), nameof(OverrideSceneInSteps)));
+        patched.Add(overrideScene);
         log.LogInfo("Splitting Chameleon.Overrides.SceneOverrides.OverrideScene");
     }
 
