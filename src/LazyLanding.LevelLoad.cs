@@ -34,7 +34,7 @@ public partial class LazyLanding
     }
 
     private static void QueueHazards(RoundManager roundManager) =>
-        Enqueue(nameof(RoundManager) + "." + "SpawnOutsideHazards",
+        Enqueue(nameof(RoundManager) + ".SpawnOutsideHazards",
             () => spawnOutsideHazards(roundManager));
 
     /// <summary>
@@ -90,7 +90,7 @@ public partial class LazyLanding
             () => spawnSyncedProps(roundManager));
 
     private static void QueueFloorPostProcessing(RoundManager roundManager) =>
-        Enqueue(nameof(RoundManager) + "." + "GeneratedFloorPostProcessing",
+        Enqueue(nameof(RoundManager) + ".GeneratedFloorPostProcessing",
             () => generatedFloorPostProcessing(roundManager));
 
     // In its waiting state, the coroutine does not move on until the queue is empty and no
